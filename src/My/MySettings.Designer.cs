@@ -1,0 +1,18 @@
+namespace ChatControl.My
+{
+    [global::System.Runtime.CompilerServices.CompilerGenerated()]
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "12.0.0.0")]
+    [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+    internal sealed partial class MySettings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static MySettings defaultInstance = ((MySettings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new MySettings())));
+
+        public static MySettings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+    }
+}
