@@ -320,7 +320,9 @@ namespace ChatControl
             string s = "";
             // StringBuilder is better in a production environment than string concatenation
             StringBuilder sb = new StringBuilder();
-            // The shared queue is enumerated here without taking the application lock.
+            // The shared queue is enumerated under the application lock, as other users' callbacks
+            // change it.
+            Context.Application.Lock();
             foreach (ChatMessage m in _Messages)
             {
                 // A client that reports 0 receives every message still held.
@@ -334,6 +336,7 @@ namespace ChatControl
                     sb.Append("~~");
                 }
             }
+            Context.Application.UnLock();
             s = sb.ToString();
 
             return s;

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace ChatControl.Tests
@@ -37,6 +40,20 @@ namespace ChatControl.Tests
             Assert.Equal("1||<b><i>a&lt;l&gt;</i></b>: hi &lt;b&gt;~~", _host.Callback("Default.aspx?user=a%3Cl%3E", "WebChat1", 0, " hi <b> "));
             Assert.Equal("", _host.Callback("Default.aspx?user=bob", "WebChat1", 1, ""));
             Assert.Equal("1||<b><i>a&lt;l&gt;</i></b>: hi &lt;b&gt;~~2||<b><i>bob</i></b>: yo~~", _host.Callback("Default.aspx?user=bob", "WebChat1", 0, "yo"));
+
+            // Polls read a topic's queue while other users' sends change it.
+            const string page = "Test.aspx?user=ann&topic=t1&keep=1000";
+            _host.Callback(page, "Chat2", 0, "first");
+            var replies = new ConcurrentQueue<string>();
+            var users = new List<Thread>();
+            for (int n = 0; n < 8; n++)
+            {
+                string text = n % 2 == 0 ? "more" : "";
+                users.Add(new Thread(() => { for (int i = 0; i < 100; i++) replies.Enqueue(_host.Callback(page, "Chat2", 0, text)); }));
+            }
+            users.ForEach(t => t.Start());
+            users.ForEach(t => t.Join());
+            Assert.All(replies, r => Assert.StartsWith("1||", r));
         }
 
         [Fact]

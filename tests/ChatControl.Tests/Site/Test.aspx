@@ -8,6 +8,7 @@
             Chat2.UserName = Request.QueryString["user"];
             Chat2.ChatTopic = Request.QueryString["topic"];
         }
+        Chat2.HistoryCapacity = int.Parse(Request.QueryString["keep"] ?? "2");
     }
 
     protected void Censor(ref string text)
@@ -16,5 +17,5 @@
     }
 </script>
 <form runat="server">
-    <cc:WebChat ID="Chat2" runat="server" CallBackInterval="5" InitialFocus="false" HistoryCapacity="2" OnChatter="Censor" />
+    <cc:WebChat ID="Chat2" runat="server" CallBackInterval="5" InitialFocus="false" OnChatter="Censor" />
 </form>
