@@ -261,8 +261,9 @@ namespace ChatControl
             MsgText = "<b><i>" + System.Web.HttpUtility.HtmlEncode(this.UserName) + "</i></b>: " + eventArgument;
             string _conversation = "WebChat_Conversation_" + this.ChatTopic;
 
-            // This null check runs before the lock, so two first callbacks for one topic can each
-            // create a queue.
+            // The null check and the store share one lock, so two first callbacks for one topic
+            // cannot each create a queue.
+            Context.Application.Lock();
             if ((Context.Application[_conversation] == null))
             {
                 // Initialize the queue object and cache collection
@@ -275,7 +276,6 @@ namespace ChatControl
                     _Messages.Enqueue(cm);
                 }
 
-                Context.Application.Lock();
                 Context.Application[_conversation] = _Messages;
                 // MAX is set to 1 even if the first call stored nothing, so the next message then
                 // gets ID 2.
@@ -285,7 +285,6 @@ namespace ChatControl
             else
             {
                 // Use the cached enrty
-                Context.Application.Lock();
                 // The read, the ID increment and the enqueue all stay under one lock so concurrent
                 // senders cannot reuse an ID.
                 _Messages = (Queue<ChatMessage>)Context.Application[_conversation];
