@@ -304,7 +304,7 @@ namespace ChatControl
                     //Remove chat messages that are too old
                     if (_Messages.Count > _HistoryCapacity)
                     {
-                        ChatMessage cmOld = _Messages.Dequeue();
+                        _Messages.Dequeue();
                     }
                 }
                 Context.Application[_conversation] = _Messages;
@@ -316,7 +316,6 @@ namespace ChatControl
         {
             // Collect the cached messages newer than the client's last message ID
 
-            string s = "";
             // StringBuilder is better in a production environment than string concatenation
             StringBuilder sb = new StringBuilder();
             // The shared queue is enumerated under the application lock, as other users' callbacks
@@ -336,10 +335,9 @@ namespace ChatControl
                 }
             }
             Context.Application.UnLock();
-            s = sb.ToString();
 
-            return s;
             // Return the list of IDs and messages (If any)
+            return sb.ToString();
         }
     }//WebChat
 }
