@@ -259,12 +259,12 @@ namespace ChatControl
             // The user name is encoded separately because it is placed outside the encoded message
             // text.
             MsgText = "<b><i>" + System.Web.HttpUtility.HtmlEncode(this.UserName) + "</i></b>: " + eventArgument;
-            string _conversation = "WebChat_Conversation_" + this.ChatTopic;
+            string conversationKey = "WebChat_Conversation_" + this.ChatTopic;
 
             // The null check and the store share one lock, so two first callbacks for one topic
             // cannot each create a queue.
             Context.Application.Lock();
-            if ((Context.Application[_conversation] == null))
+            if (Context.Application[conversationKey] == null)
             {
                 // Initialize the queue object and cache collection
                 System.Diagnostics.Debug.WriteLine("Creating new queue");
@@ -276,10 +276,10 @@ namespace ChatControl
                     _Messages.Enqueue(cm);
                 }
 
-                Context.Application[_conversation] = _Messages;
+                Context.Application[conversationKey] = _Messages;
                 // MAX is set to 1 even if the first call stored nothing, so the next message then
                 // gets ID 2.
-                Context.Application[_conversation + "_MAX"] = 1;
+                Context.Application[conversationKey + "_MAX"] = 1;
                 Context.Application.UnLock();
             }
             else
@@ -287,17 +287,17 @@ namespace ChatControl
                 // Use the cached enrty
                 // The read, the ID increment and the enqueue all stay under one lock so concurrent
                 // senders cannot reuse an ID.
-                _Messages = (Queue<ChatMessage>)Context.Application[_conversation];
+                _Messages = (Queue<ChatMessage>)Context.Application[conversationKey];
 
                 if (!(eventArgument.Trim().Length == 0))
                 {
                     // The new ID is the topic's highest ID plus one; with MAX at 7 the new message
                     // gets 8.
-                    long tmpMsgID = Convert.ToInt64(Context.Application[_conversation + "_MAX"]) + 1;
+                    long tmpMsgID = Convert.ToInt64(Context.Application[conversationKey + "_MAX"]) + 1;
                     //ID auto-increments
                     ChatMessage cm = new ChatMessage(tmpMsgID, DateTime.Now, MsgText, UserName);
 
-                    Context.Application[_conversation + "_MAX"] = tmpMsgID;
+                    Context.Application[conversationKey + "_MAX"] = tmpMsgID;
 
                     _Messages.Enqueue(cm);
 
@@ -307,7 +307,7 @@ namespace ChatControl
                         _Messages.Dequeue();
                     }
                 }
-                Context.Application[_conversation] = _Messages;
+                Context.Application[conversationKey] = _Messages;
                 Context.Application.UnLock();
             }
         }
