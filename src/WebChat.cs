@@ -280,7 +280,6 @@ namespace ChatControl
                 // MAX is set to 1 even if the first call stored nothing, so the next message then
                 // gets ID 2.
                 Context.Application[conversationKey + "_MAX"] = 1;
-                Context.Application.UnLock();
             }
             else
             {
@@ -308,8 +307,8 @@ namespace ChatControl
                     }
                 }
                 Context.Application[conversationKey] = _Messages;
-                Context.Application.UnLock();
             }
+            Context.Application.UnLock();
         }
 
         public string GetCallbackResult()
